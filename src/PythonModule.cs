@@ -3,9 +3,12 @@ using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Text;
 using FundamentalLib;
 
@@ -96,6 +99,12 @@ public sealed class PythonModule<T> : IDisposable where T : class
         {
             var m = _methods[i];
             var flags = m.ReturnType == typeof(void) ? MethodCallFlags.ReturnsVoid : MethodCallFlags.None;
+            if (m.ReturnType == typeof(NdArray))
+                flags |= MethodCallFlags.ReturnsNdArray;
+            if (typeof(ITuple).IsAssignableFrom(m.ReturnType))
+                flags |= MethodCallFlags.ReturnsTuple;
+            if (m.GetParameters().Any(p => p.ParameterType == typeof(NdArray)))
+                flags |= MethodCallFlags.AcceptsNdArray;
             byte[] name = Encoding.UTF8.GetBytes(m.Name);
             var head = Wire.Take(buf, ref pos, 4);
             head[0] = (byte)i;
@@ -191,6 +200,26 @@ internal static class Wire
 
     private static void Tag(Span<byte> buf, ref int pos, byte tag) => Take(buf, ref pos, 1)[0] = tag;
 
+    private static void Count(Span<byte> buf, ref int pos, int count) =>
+        BinaryPrimitives.WriteInt32LittleEndian(Take(buf, ref pos, 4), count);
+
+    /// <summary>
+    /// The item count, then the items' little-endian bytes.
+    /// </summary>
+    private static void Items<TItem>(Span<byte> buf, ref int pos, TItem[] items) where TItem : unmanaged
+    {
+        Count(buf, ref pos, items.Length);
+        var bytes = MemoryMarshal.AsBytes(items.AsSpan());
+        bytes.CopyTo(Take(buf, ref pos, bytes.Length));
+    }
+
+    private static void Rows<TItem>(Span<byte> buf, ref int pos, TItem[][] rows) where TItem : unmanaged
+    {
+        Count(buf, ref pos, rows.Length);
+        foreach (var row in rows)
+            Items(buf, ref pos, row);
+    }
+
     public static void Write(Span<byte> buf, ref int pos, object? value)
     {
         switch (value)
@@ -217,17 +246,75 @@ internal static class Wire
                 break;
             case string v:
                 Tag(buf, ref pos, 0x06);
-                byte[] text = Encoding.UTF8.GetBytes(v);
-                BinaryPrimitives.WriteInt32LittleEndian(Take(buf, ref pos, 4), text.Length);
-                text.CopyTo(Take(buf, ref pos, text.Length));
+                Items(buf, ref pos, Encoding.UTF8.GetBytes(v));
+                break;
+            case NdArray v:
+                Tag(buf, ref pos, 0x07);
+                Items(buf, ref pos, v.Shape);
+                Take(buf, ref pos, 1)[0] = (byte)(v.Dtype + 1);
+                Items(buf, ref pos, v.Data);
+                break;
+            case ITuple v:
+                Tag(buf, ref pos, 0x08);
+                Count(buf, ref pos, v.Length);
+                for (int i = 0; i < v.Length; i++)
+                    Write(buf, ref pos, v[i]);
+                break;
+            case int[] v:
+                Tag(buf, ref pos, 0x09);
+                Items(buf, ref pos, v);
+                break;
+            case byte[] v:
+                Tag(buf, ref pos, 0x0A);
+                Items(buf, ref pos, v);
+                break;
+            case int[][] v:
+                Tag(buf, ref pos, 0x0B);
+                Rows(buf, ref pos, v);
+                break;
+            case float[] v:
+                Tag(buf, ref pos, 0x0D);
+                Items(buf, ref pos, v);
+                break;
+            case double[] v:
+                Tag(buf, ref pos, 0x0E);
+                Items(buf, ref pos, v);
+                break;
+            case float[][] v:
+                Tag(buf, ref pos, 0x0F);
+                Rows(buf, ref pos, v);
+                break;
+            case double[][] v:
+                Tag(buf, ref pos, 0x10);
+                Rows(buf, ref pos, v);
                 break;
             default:
                 throw new NotSupportedException($"Type {value?.GetType().FullName ?? "null"} cannot be passed to Python");
         }
     }
 
+    private static int Count(ReadOnlySpan<byte> buf, ref int pos) =>
+        BinaryPrimitives.ReadInt32LittleEndian(Next(buf, ref pos, 4));
+
     public static string Text(ReadOnlySpan<byte> buf, ref int pos) =>
-        Encoding.UTF8.GetString(Next(buf, ref pos, BinaryPrimitives.ReadInt32LittleEndian(Next(buf, ref pos, 4))));
+        Encoding.UTF8.GetString(Next(buf, ref pos, Count(buf, ref pos)));
+
+    /// <summary>
+    /// Copies the items out, since the slot is only valid until it is written again.
+    /// </summary>
+    private static TItem[] Items<TItem>(ReadOnlySpan<byte> buf, ref int pos) where TItem : unmanaged
+    {
+        int count = Count(buf, ref pos);
+        return MemoryMarshal.Cast<byte, TItem>(Next(buf, ref pos, count * Unsafe.SizeOf<TItem>())).ToArray();
+    }
+
+    private static TItem[][] Rows<TItem>(ReadOnlySpan<byte> buf, ref int pos) where TItem : unmanaged
+    {
+        var rows = new TItem[Count(buf, ref pos)][];
+        for (int i = 0; i < rows.Length; i++)
+            rows[i] = Items<TItem>(buf, ref pos);
+        return rows;
+    }
 
     public static object? Read(ReadOnlySpan<byte> buf, ref int pos)
     {
@@ -239,6 +326,23 @@ internal static class Wire
             case 0x04: return BinaryPrimitives.ReadDoubleLittleEndian(Next(buf, ref pos, 8));
             case 0x05: return Next(buf, ref pos, 1)[0] != 0;
             case 0x06: return Text(buf, ref pos);
+            case 0x07:
+                int[] shape = Items<int>(buf, ref pos);
+                var dtype = (NpDtype)(Next(buf, ref pos, 1)[0] - 1);
+                return new NdArray(dtype, shape, Items<byte>(buf, ref pos));
+            case 0x08:
+                var items = new object?[Count(buf, ref pos)];
+                for (int i = 0; i < items.Length; i++)
+                    items[i] = Read(buf, ref pos);
+                return items;
+            case 0x09: return Items<int>(buf, ref pos);
+            case 0x0A: return Items<byte>(buf, ref pos);
+            case 0x0B: return Rows<int>(buf, ref pos);
+            case 0x0C:
+                Text(buf, ref pos); // the Python type's name
+                return Text(buf, ref pos);
+            case 0x0E: return Items<double>(buf, ref pos);
+            case 0x10: return Rows<double>(buf, ref pos);
             default: throw new NotSupportedException($"Unknown type tag {tag} in Python reply");
         }
     }
@@ -252,6 +356,11 @@ internal static class Wire
             return null;
         if (type.IsInstanceOfType(value))
             return value;
+        if (value is object?[] items && typeof(ITuple).IsAssignableFrom(type))
+        {
+            var types = type.GetGenericArguments();
+            return Activator.CreateInstance(type, items.Select((item, i) => To(item, types[i])).ToArray());
+        }
         return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
     }
 }

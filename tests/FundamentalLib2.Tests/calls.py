@@ -1,3 +1,6 @@
+import numpy as np
+
+
 seen = []
 
 
@@ -31,3 +34,27 @@ def nothing():
 
 def fail(message):
     raise ValueError(message)
+
+
+def echo(x):
+    return x
+
+
+def swap(pair):
+    return pair[1], pair[0]
+
+
+def doubled(a):
+    return np.transpose(a) * 2
+
+
+def cumsum(a):
+    return np.cumsum(a)
+
+
+def scalar(x):
+    return np.int64(x) * 3
+
+
+def info():
+    return {'a': 1}
