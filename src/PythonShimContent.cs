@@ -229,7 +229,9 @@ def write_value(mv, cursor, value):
         code = DTYPE_TO_CODE.get(dtype)
         if code is None:
             code = DTYPE_TO_CODE.get(np.dtype(dtype))
-        mv[cursor] = code if code is not None else 1
+        if code is None:
+            raise TypeError(f'Unsupported ndarray dtype {{dtype}}')
+        mv[cursor] = code
         cursor += 1
         # Copy array data directly
         nbytes = arr.nbytes
@@ -348,8 +350,12 @@ def handle_index_invoke(req_mv, req_len, resp_mv, slot_offset=0):
     for _ in range(argc):
         v, off = decode_value(req_mv, off)
         args.append(v)
-    result = meta.call(args)
-    write_response(resp_mv, True, result, slot_offset)
+    try:
+        result = meta.call(args)
+        write_response(resp_mv, True, result, slot_offset)
+    except Exception as e:
+        # The function's own error is its reply, and the shim goes on serving.
+        write_response(resp_mv, False, e, slot_offset)
 
 
 def serve_loop(req_mm, resp_mm, listen_port):

@@ -23,7 +23,7 @@ internal sealed class SharedMemoryProcess : IDisposable
     private readonly Stream _notifyWriter;
     private readonly Stream _notifyReader;
     /// <summary>
-    /// Pointers are acquired once and stay valid as long as the accessors live.
+    /// Pointers are acquired once, stay valid as long as the accessors live and are released at Dispose.
     /// </summary>
     private readonly unsafe byte* _reqPtr;
     private readonly unsafe byte* _respPtr;
@@ -82,9 +82,9 @@ internal sealed class SharedMemoryProcess : IDisposable
     public unsafe int InvokeWriteStreaming(Func<nint, int, int> writePayload)
     {
         // Slots are handed out round-robin. If more calls are in flight than there are slots, two
-        // callers can land on the same slot. After int overflow the counter goes negative and so
-        // would the slot, so this relies on the counter staying below int.MaxValue.
-        int slot = Interlocked.Increment(ref _callCounter) % X.conf.PYInvokeSlots;
+        // callers can land on the same slot. The counter is read unsigned, so after int overflow
+        // the slot stays in range.
+        int slot = (int)((uint)Interlocked.Increment(ref _callCounter) % (uint)X.conf.PYInvokeSlots);
         int slotOffset = slot * _slotSize;
         var payloadPtr = (IntPtr)(_reqPtr + slotOffset + 8);
         // The callback writes straight into the slot before the size check runs, so it must itself
@@ -111,6 +111,8 @@ internal sealed class SharedMemoryProcess : IDisposable
 
     public void Dispose()
     {
+        _reqAccessor?.SafeMemoryMappedViewHandle.ReleasePointer();
+        _respAccessor?.SafeMemoryMappedViewHandle.ReleasePointer();
         _reqAccessor?.Dispose();
         _respAccessor?.Dispose();
         _reqMap?.Dispose();

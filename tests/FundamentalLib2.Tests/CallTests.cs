@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using FundamentalLib;
 using FundamentalLib2.LessPythonInvoke;
@@ -48,25 +49,12 @@ public class CallTests
     }
 
     [Fact]
-    public void A_Python_exception_reaches_NET_and_ends_the_shim_unless_keepalive()
+    public void A_Python_exception_reaches_NET_and_the_module_goes_on()
     {
-        using (var module = new PythonModule<ICalls>(ModulePath))
-        {
-            var error = Assert.Throws<InvalidOperationException>(() => module.Api.fail("bad input"));
-            Assert.Equal("bad input", error.Message);
-            Assert.ThrowsAny<IOException>(() => module.Api.add(1, 2));
-        }
-        Environment.SetEnvironmentVariable("LESSPY_KEEPALIVE", "1");
-        try
-        {
-            using var module = new PythonModule<ICalls>(ModulePath);
-            Assert.Throws<InvalidOperationException>(() => module.Api.fail("bad input"));
-            Assert.Equal(3, module.Api.add(1, 2));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("LESSPY_KEEPALIVE", null);
-        }
+        using var module = new PythonModule<ICalls>(ModulePath);
+        var error = Assert.Throws<InvalidOperationException>(() => module.Api.fail("bad input"));
+        Assert.Equal("bad input", error.Message);
+        Assert.Equal(3, module.Api.add(1, 2));
     }
 
     [Fact]
@@ -91,5 +79,18 @@ public class CallTests
         using var module = new PythonModule<ICalls>(ModulePath);
         var calls = Enumerable.Range(0, X.conf.PYInvokeSlots).Select(i => Task.Run(() => module.Api.add(i, 1000))).ToArray();
         Assert.Equal(Enumerable.Range(1000, calls.Length), await Task.WhenAll(calls));
+    }
+
+    [Fact]
+    public void The_transport_keeps_to_its_slots_past_int_MaxValue_calls_and_unmaps_at_dispose()
+    {
+        string dir = Directory.CreateTempSubdirectory("lesspy").FullName;
+        var shm = new SharedMemoryProcess(Path.Combine(dir, "request.bin"), Path.Combine(dir, "response.bin"), 4096, Stream.Null, new MemoryStream(new byte[2]));
+        typeof(SharedMemoryProcess).GetField("_callCounter", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(shm, int.MaxValue);
+        for (int i = 0; i < 2; i++)
+            shm.InvokeWriteStreaming((ptr, slot) => { Assert.InRange(slot, 0, X.conf.PYInvokeSlots - 1); return 0; });
+        shm.Dispose();
+        Assert.DoesNotContain(dir, File.ReadAllText("/proc/self/maps"));
+        Directory.Delete(dir, true);
     }
 }

@@ -11,6 +11,7 @@ public interface IValues
     (int, string) swap((string, int) pair);
     NdArray doubled(NdArray a);
     NdArray cumsum(NdArray a);
+    NdArray narrowed(NdArray a);
     long scalar(int x);
     string info();
 }
@@ -35,6 +36,9 @@ public class ValueTests : IDisposable
         Assert.Equal(NpDtype.Int64, sums.Dtype);
         Assert.Equal([3], sums.Shape);
         Assert.Equal(new long[] { 1, 3, 6 }, Enumerable.Range(0, 3).Select(i => BitConverter.ToInt64(sums.Data, i * 8)));
+
+        var error = Assert.Throws<InvalidOperationException>(() => _module.Api.narrowed(input));
+        Assert.Contains("int16", error.Message);
     }
 
     [Fact]

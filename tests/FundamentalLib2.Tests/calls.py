@@ -52,6 +52,10 @@ def cumsum(a):
     return np.cumsum(a)
 
 
+def narrowed(a):
+    return a.astype(np.int16)
+
+
 def scalar(x):
     return np.int64(x) * 3
 
