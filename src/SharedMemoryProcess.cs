@@ -57,11 +57,8 @@ internal sealed class SharedMemoryProcess : IDisposable
         _respMap = MemoryMappedFile.CreateFromFile(_respFs, null, capacity, MemoryMappedFileAccess.ReadWrite, HandleInheritability.None, leaveOpen: true);
         _reqAccessor = _reqMap.CreateViewAccessor(0, capacity, MemoryMappedFileAccess.ReadWrite);
         _respAccessor = _respMap.CreateViewAccessor(0, capacity, MemoryMappedFileAccess.ReadWrite);
-        byte* reqPtrLocal = null, respPtrLocal = null;
-        _reqAccessor.SafeMemoryMappedViewHandle.AcquirePointer(ref reqPtrLocal);
-        _respAccessor.SafeMemoryMappedViewHandle.AcquirePointer(ref respPtrLocal);
-        _reqPtr = reqPtrLocal;
-        _respPtr = respPtrLocal;
+        _reqAccessor.SafeMemoryMappedViewHandle.AcquirePointer(ref _reqPtr);
+        _respAccessor.SafeMemoryMappedViewHandle.AcquirePointer(ref _respPtr);
         // Initialize slots to IDLE (0)
         for (int i = 0; i < X.conf.PYInvokeSlots; i++)
         {
