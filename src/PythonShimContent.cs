@@ -360,7 +360,6 @@ def handle_index_invoke(req_mv, req_len, resp_mv, slot_offset=0):
 
 def serve_loop(req_mm, resp_mm, listen_port):
     """"""Main serve loop using persistent memoryviews and slots""""""
-    global mod
     # Create persistent memoryviews for the entire lifecycle
     req_mv = memoryview(req_mm)
     resp_mv = memoryview(resp_mm)
@@ -439,14 +438,11 @@ def serve_loop(req_mm, resp_mm, listen_port):
         srv.close()
 
 if __name__ == '__main__':
-    import sys, os
-
     if len(sys.argv) < 5:
         print('Usage: shim.py <exporting_module.py> <req_mmap> <resp_mmap> <port>', file=sys.stderr)
         sys.exit(2)
     module_path = sys.argv[1]
     spec = importlib.util.spec_from_file_location('lesspy_exporting', module_path)
-    global mod
     mod = importlib.util.module_from_spec(spec)
     spec.loader.exec_module(mod)  # type: ignore
 
